@@ -74,6 +74,8 @@ namespace cpumeter0
         private void ConnectMeter()
         {
             _timer.Stop();
+            // close the port of the meter connected before, so that it can be opened again
+            _meter?.Disconnect();
             _meter = new MeterCommunicator(_port.Text);
             _send.Enabled = _meter.OpenPort();
             if (!_send.Enabled)

@@ -42,7 +42,7 @@ namespace cpumeter0
             return true;
         }
 
-        private void Disconnect()
+        public void Disconnect()
         {
             if (_port != null)
             {

@@ -88,6 +88,13 @@ namespace cpumeter0
             Assert.Equal("1.04", Control<Label>("version").Text);
             Assert.Equal("CM0001234", Control<Label>("serial").Text);
             Assert.Equal("CPM-2", Control<Label>("model").Text);
+
+            // connecting again closes the port of the first connection
+            BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+            object first = typeof(MainForm).GetField("_meter", field).GetValue(_form);
+            Connect(_port);
+            Assert.Equal("Connected to " + _port, Control<Label>("status").Text);
+            Assert.Null(typeof(MeterCommunicator).GetField("_port", field).GetValue(first));
         }
 
         [Fact]
