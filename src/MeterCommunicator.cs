@@ -136,8 +136,8 @@ namespace cpumeter0
             if (val > 100)
                 val = 100;
 
-            cmdarray.Add(Convert.ToChar(' '));
-            cmdarray.Add(Convert.ToChar('m'));
+            cmdarray.Add(' ');
+            cmdarray.Add('m');
             cmdarray.Add(Convert.ToChar('0' + midx));
             cmdarray.Add(Convert.ToChar(((val / 100) % 10) + '0'));
             cmdarray.Add(Convert.ToChar(((val / 10) % 10) + '0'));
@@ -190,8 +190,8 @@ namespace cpumeter0
         {
             List<char> cmd = new List<char>();
 
-            cmd.Add(Convert.ToChar(' '));
-            cmd.Add(Convert.ToChar('d'));
+            cmd.Add(' ');
+            cmd.Add('d');
             cmd.Add(Convert.ToChar('0' + which));
 
             AddTwoDigitsToCmd(cmd, intvl);
@@ -209,12 +209,12 @@ namespace cpumeter0
         {
             List<char> cmd = new List<char>();
 
-            cmd.Add(Convert.ToChar(' '));
-            cmd.Add(Convert.ToChar('h'));
-            cmd.Add(Convert.ToChar('9'));
-            cmd.Add(Convert.ToChar('6'));
-            cmd.Add(Convert.ToChar('9'));
-            cmd.Add(Convert.ToChar('4'));
+            cmd.Add(' ');
+            cmd.Add('h');
+            cmd.Add('9');
+            cmd.Add('6');
+            cmd.Add('9');
+            cmd.Add('4');
 
             Connect();
 
@@ -225,17 +225,17 @@ namespace cpumeter0
         {
             List<char> cmd = new List<char>();
 
-            cmd.Add(Convert.ToChar(' '));
-            cmd.Add(Convert.ToChar('s'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
+            cmd.Add(' ');
+            cmd.Add('s');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
 
             Connect();
 
@@ -246,13 +246,13 @@ namespace cpumeter0
         {
             List<char> cmd = new List<char>();
 
-            cmd.Add(Convert.ToChar(' '));
-            cmd.Add(Convert.ToChar('t'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
-            cmd.Add(Convert.ToChar('0'));
+            cmd.Add(' ');
+            cmd.Add('t');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
+            cmd.Add('0');
 
             Connect();
 
